@@ -11,13 +11,13 @@ using Microsoft.Extensions.Logging;
 using SKIT.FlurlHttpClient.Wechat.Api;
 using SKIT.FlurlHttpClient.Wechat.Api.Models;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Guids;
 using Volo.Abp.Identity;
 using Volo.Abp.Security.Claims;
 using IxvoLio.Abp.Identity;
 using IxvoLio.Abp.Wechat.MiniProgram;
+using IdentityUser = Volo.Abp.Identity.IdentityUser;
 
 namespace IxvoLio.Abp.IdentityServer.Wechat.MiniProgram;
 
