@@ -11,7 +11,6 @@ namespace SKIT.FlurlHttpClient.Wechat.Api
     public class WechatApiClientOptions
     {
         public string AppId { get; set; } = string.Empty;
-
         public string AppSecret { get; set; } = string.Empty;
     }
 
@@ -86,16 +85,13 @@ namespace SKIT.FlurlHttpClient.Wechat.Api.Models
     public class SnsJsCode2SessionRequest
     {
         public string JsCode { get; set; } = string.Empty;
-
         public string GrantType { get; set; } = string.Empty;
-
         public string AccessToken { get; set; } = string.Empty;
     }
 
     public class SnsJsCode2SessionResponse : WechatApiResponse
     {
         public string OpenId { get; set; } = string.Empty;
-
         public string? UnionId { get; set; }
     }
 }

@@ -18,18 +18,14 @@ public class IdentityUser : IdentityUser<Guid>
     }
 
     public string? Name { get; set; }
-
     public Guid? TenantId { get; set; }
 }
 
 public class IdentitySecurityLogContext
 {
     public string? Identity { get; set; }
-
     public string? Action { get; set; }
-
     public string? UserName { get; set; }
-
     public string? ClientId { get; set; }
 }
 
