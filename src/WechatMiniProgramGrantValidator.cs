@@ -123,12 +123,10 @@ public class WechatMiniProgramGrantValidator : IExtensionGrantValidator
                 {
                     errorMessage += error.Description + ";";
                 }
-                {
-                    _logger.LogInformation("Create user error:" + errorMessage);
-                    context.Result =
-                        new GrantValidationResult(TokenRequestErrors.InvalidGrant, "Create user error");
-                    return;
-                }
+                _logger.LogInformation("Create user error:" + errorMessage);
+                context.Result =
+                    new GrantValidationResult(TokenRequestErrors.InvalidGrant, "Create user error");
+                return;
             }
         }
         // The token claims, security log, event and security stamp all need a user that already
