@@ -169,8 +169,7 @@ public class WechatMiniProgramGrantValidator : IExtensionGrantValidator
 
     protected virtual Task<string?> FindClientIdAsync(ExtensionGrantValidationContext context)
     {
-        var clientId = context.Request?.Client?.ClientId;
-        return Task.FromResult(clientId);
+        return Task.FromResult(context.Request?.Client?.ClientId);
     }
 
     protected virtual Task AddCustomClaimsAsync(List<Claim> customClaims,IdentityUser user)
@@ -179,7 +178,7 @@ public class WechatMiniProgramGrantValidator : IExtensionGrantValidator
         // users carry no tenant claim.
         if (user.TenantId != null)
         {
-            customClaims.Add(new Claim(AbpClaimTypes.TenantId, user.TenantId?.ToString()));
+            customClaims.Add(new Claim(AbpClaimTypes.TenantId, user.TenantId.Value.ToString()));
         }
 
         return Task.CompletedTask;
